@@ -136,7 +136,7 @@ namespace RkwExplorer
 
         private void btnSaveTo_Click(object sender, EventArgs e)
         {
-            if (firmFile == null)
+            if (firmFile == null || firmFile.firmIndex == null)
                 return;
 
             SaveFileDialog saveDialog = new SaveFileDialog();
