@@ -31,7 +31,7 @@ namespace RkwExplorer
             FileStream fs;
             try
             {
-                fs = File.Open(firmFileName, FileMode.Open);
+                fs = File.OpenRead(firmFileName);
             }
             catch (Exception ex)
             {

@@ -165,7 +165,7 @@ namespace RkwExplorer
                     FileStream fs = null;
                     try
                     {
-                        fs = File.Open(openDialog.FileName, FileMode.Open);
+                        fs = File.OpenRead(openDialog.FileName);
                     }
                     catch (Exception ex)
                     {

@@ -171,7 +171,10 @@ namespace RkwExplorer.Tests
         [Fact]
         public void OpenShowsEntriesAsFolderTree()
         {
-            Open(Write("fw.RKW", Package(Contents)));
+            // Another program reads the package and lets others only read it.
+            string package = Write("fw.RKW", Package(Contents));
+            using (File.OpenRead(package))
+                Open(package);
 
             TreeNode boot = Tree.Nodes["boot"];
             Assert.Equal(new[] { "boot", "config.ini" }, Tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
@@ -203,7 +206,9 @@ namespace RkwExplorer.Tests
             Open(Write("fw.RKW", Package(Contents)));
             Select(@"boot\kernel.img");
 
-            Click("btnReplaceFile", Answer("Open", Write("kernel.img", Bytes("NEW KERNEL, LONGER"))));
+            string kernel = Write("kernel.img", Bytes("NEW KERNEL, LONGER"));
+            using (File.OpenRead(kernel))
+                Click("btnReplaceFile", Answer("Open", kernel));
             Assert.Equal(Bytes("NEW KERNEL, LONGER"), Index[0].content);
             Assert.Equal(18, Index[0].binFileLength);
 
