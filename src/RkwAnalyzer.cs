@@ -153,7 +153,7 @@ namespace RkwExplorer
                 firmIndex[i] = (rkIndex)entries[i];
 
             indexEnd = pos + 4;
-            fileEnd = -1L;
+            fileEnd = indexEnd;
             if (firmIndex.Length > 0)
                 fileEnd = firmIndex[firmIndex.Length - 1].binOffset + firmIndex[firmIndex.Length - 1].binFileLength;
 
