@@ -128,7 +128,8 @@ namespace RkwExplorer
                         return;
                     }
                     fs.SetLength(0L);
-                    fs.Write(firmFile.firmIndex[selected.ImageIndex].content, 0, length);
+                    if (length > 0)
+                        fs.Write(firmFile.firmIndex[selected.ImageIndex].content, 0, length);
                     fs.Close();
                 }
             }

@@ -198,6 +198,11 @@ namespace RkwExplorer.Tests
             Click("btnSave", Answer("Save", target), Answer("OK"));
 
             Assert.Equal(Contents[1], File.ReadAllBytes(target));
+
+            Open(Write("fw.RKW", Package(new[] { Contents[0], new byte[0], Contents[2] })));
+            Select(@"boot\dtb\board.dtb");
+            Click("btnSave", Answer("Save", target), Answer("OK"));
+            Assert.Empty(File.ReadAllBytes(target));
         }
 
         [Fact]
