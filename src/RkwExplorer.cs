@@ -146,8 +146,7 @@ namespace RkwExplorer
             if (saveDialog.ShowDialog() != DialogResult.OK)
                 return;
 
-            string target = saveDialog.FileName;
-            firmFile.saveToFile(target);
+            firmFile.saveToFile(saveDialog.FileName);
         }
 
         private void btnReplaceFile_Click(object sender, EventArgs e)
